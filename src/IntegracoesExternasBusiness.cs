@@ -378,8 +378,9 @@ namespace KraftSalesBusiness
         }
 
         /// <summary>
-        /// Reads the tracking log and groups its events by name, but the returned model is the
-        /// freshly constructed instance whatever the log holds.
+        /// Returns the tracking log's events, each with the files of its "Canhoto Anexado" events.
+        /// If no delivery event is present, one synthesized "Documento Entregue" event from the
+        /// carrier services is appended. An empty log gives a model without events.
         /// </summary>
         public RetornoRastreamentoPedido RetornaInfoEntregaPedido(int PedidoId, string estabelecimentoId, string clienteId)
         {
@@ -443,13 +444,47 @@ namespace KraftSalesBusiness
                                     List<RastreamentoInfoPedido> listImportado = resultado.RastreamentoPedido.Where(x => x.evento == "Documento importado").ToList();
 
                                     List<RastreamentoInfoPedido> listentregues = resultado.RastreamentoPedido.Where(x => x.evento == "Documento Entregue").ToList();
+                                    model = JsonConvert.DeserializeObject<RetornoRastreamentoPedido>(JSONString);
                                     if (listentregues.Count == 0)
                                     {
+                                        // As in RetornaInfoEntrega: the first key that the carrier
+                                        // services resolve adds one synthesized delivery event.
+                                        foreach (var evento in listImportado.Concat(listchaves).Concat(listcanhotos).Where(x => !string.IsNullOrEmpty(x.chave)))
+                                        {
+                                            LogTnix tnixInfo = CarregaEntregaComprovei(evento.pedido, evento.estabelecimentoID, evento.chave);
+                                            if (tnixInfo != null)
+                                            {
+                                                model.RastreamentoPedido.Add(new RastreamentoPedido()
+                                                {
+                                                    estabelecimentoID = tnixInfo.estabelecimentoId,
+                                                    pedido = tnixInfo.pedido.ToString(),
+                                                    clienteId = tnixInfo.clienteId,
+                                                    cod_evento = tnixInfo.cod_evento,
+                                                    evento = tnixInfo.evento,
+                                                    pedidoDataHora = tnixInfo.pedidoDataHora,
+                                                    usuarioId = tnixInfo.usuarioId,
+                                                    tipoPedidoId = tnixInfo.tipoPedidoId,
+                                                    pedidoSitIntegracao = tnixInfo.pedidoSitIntegracao,
+                                                    pedidoNumeroIntegracao = tnixInfo.pedidoNumeroIntegracao,
+                                                    pedidoObservacoes = tnixInfo.pedidoObservacoes,
+                                                    ID = tnixInfo.ID,
+                                                    chave = tnixInfo.chave,
+                                                    cod_stat = tnixInfo.cod_stat,
+                                                    dePara = tnixInfo.dePara,
+                                                    numeroCT = tnixInfo.numeroCT,
+                                                    datahorainclusao = tnixInfo.datahorainclusao,
+                                                    datahorachegada = tnixInfo.datahorachegada,
+                                                    Latitude = tnixInfo.Latitude,
+                                                    Longitude = tnixInfo.Longitude,
+                                                    canhoto = tnixInfo.canhoto
+                                                });
+                                                break;
+                                            }
+                                        }
                                     }
-                                    else
-                                    {
-
-                                    }
+                                    // Every event carries the files of the "Canhoto Anexado" events.
+                                    List<string> canhotos = listcanhotos.Select(x => x.canhoto).ToList();
+                                    model.RastreamentoPedido.ForEach(x => x.canhotos = canhotos);
                                 }
                             }
                         }
@@ -2115,7 +2150,7 @@ namespace KraftSalesBusiness
                         using (var rd = new StreamReader(response.GetResponseStream()))
                         {
                             var result = rd.ReadToEnd();
-                            retorno = (RetornoTnixBusiness)JsonConvert.DeserializeObject(result, typeof(RetornoTnixBusiness));
+                            retorno.tnix = JsonConvert.DeserializeObject<Tnix>(result);
                         }
                     }
                 }
@@ -2132,7 +2167,7 @@ namespace KraftSalesBusiness
                         string text = reader.ReadToEnd();
                         // An error body that is not valid JSON throws from inside the catch, and
                         // that exception reaches the caller unwrapped.
-                        retorno = (RetornoTnixBusiness)JsonConvert.DeserializeObject(text, typeof(RetornoTnixBusiness));
+                        retorno.tnix = JsonConvert.DeserializeObject<Tnix>(text);
                         return retorno;
                     }
                 }

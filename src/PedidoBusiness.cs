@@ -2408,6 +2408,7 @@ namespace KraftSalesBusiness
 
             // The text round-trips through iso-8859-8 bytes read back as UTF-8, so letters outside
             // ASCII do not come back unchanged.
+            System.Text.Encoding.RegisterProvider(System.Text.CodePagesEncodingProvider.Instance);
             byte[] bytes = System.Text.Encoding.GetEncoding("iso-8859-8").GetBytes(str);
             str = System.Text.Encoding.UTF8.GetString(bytes);
 
