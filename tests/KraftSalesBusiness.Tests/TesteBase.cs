@@ -78,7 +78,7 @@ namespace KraftSalesBusiness.Tests
             log.Rows.Add("01", 123, 42, 0, evento, data, usuario, "", "", "", "", "", chave, 0, "", "", data, data, "", "", canhoto);
         }
 
-        public void Dispose()
+        public virtual void Dispose()
         {
             Directory.Delete(PastaErp, true);
         }
