@@ -62,6 +62,16 @@ namespace KraftSalesBusiness.Tests
         }
 
         [Fact]
+        public void SalvarPedidoPJ_FalhaNoItemDesfazTudo()
+        {
+            Sql("ALTER TABLE pedidoItemHistorico RENAME TO pedidoItemHistoricoAntigo");
+            Assert.StartsWith("ERRO -", business.SalvarPedidoPJ(NovoPedido(), new List<PedidoItem>() { NovoItem("X", 1, 10) }));
+            Assert.Equal(0L, Valor("SELECT COUNT(*) FROM pedido"));
+            Assert.Equal(0L, Valor("SELECT COUNT(*) FROM pedidoItem"));
+            Assert.Equal(0L, Valor("SELECT COUNT(*) FROM pedidoHistorico"));
+        }
+
+        [Fact]
         public void SalvarPedidoPJ_RegraOlPrecoFabricaEDescontos()
         {
             Parametro("HABILITA_REGRA_OL", "true");
