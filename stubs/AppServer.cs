@@ -33,7 +33,6 @@ namespace AppServerLibrary
         public string asString { get; set; }
         public int asInt
         {
-            get { return int.Parse(asString); }
             set { asString = value.ToString(); }
         }
         public DataTable asDataTable { get; set; }
