@@ -444,7 +444,8 @@ namespace KraftSalesBusiness
                                     List<RastreamentoInfoPedido> listImportado = resultado.RastreamentoPedido.Where(x => x.evento == "Documento importado").ToList();
 
                                     List<RastreamentoInfoPedido> listentregues = resultado.RastreamentoPedido.Where(x => x.evento == "Documento Entregue").ToList();
-                                    model = JsonConvert.DeserializeObject<RetornoRastreamentoPedido>(JSONString);
+                                    // An empty datahorachegada (truck not arrived) is left out, so it stays DateTime.MinValue.
+                                    model = JsonConvert.DeserializeObject<RetornoRastreamentoPedido>(JSONString, new JsonSerializerSettings { NullValueHandling = NullValueHandling.Ignore });
                                     if (listentregues.Count == 0)
                                     {
                                         // As in RetornaInfoEntrega: the first key that the carrier
@@ -2150,7 +2151,7 @@ namespace KraftSalesBusiness
                         using (var rd = new StreamReader(response.GetResponseStream()))
                         {
                             var result = rd.ReadToEnd();
-                            retorno.tnix = JsonConvert.DeserializeObject<Tnix>(result);
+                            retorno = (RetornoTnixBusiness)JsonConvert.DeserializeObject(result, typeof(RetornoTnixBusiness));
                         }
                     }
                 }
@@ -2167,7 +2168,7 @@ namespace KraftSalesBusiness
                         string text = reader.ReadToEnd();
                         // An error body that is not valid JSON throws from inside the catch, and
                         // that exception reaches the caller unwrapped.
-                        retorno.tnix = JsonConvert.DeserializeObject<Tnix>(text);
+                        retorno = (RetornoTnixBusiness)JsonConvert.DeserializeObject(text, typeof(RetornoTnixBusiness));
                         return retorno;
                     }
                 }

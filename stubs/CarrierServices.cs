@@ -89,17 +89,21 @@ namespace Stubs
             }
         }
 
+        // Every reply, 200 or 401, is {"Status":..,"Mensagem":..,"tnix":{..}}.
         private string Tnix(string token, string chave, ref int status)
         {
+            string tnix;
             if (!tokensTnix.Contains(token))
             {
                 status = 401;
-                return "{\"status\":null,\"descricao\":\"Token inválido\"}";
+                tnix = "{\"status\":null,\"descricao\":\"Token inválido\"}";
             }
-            if (!entregasTnix.TryGetValue(chave, out string[] e))
-                return "{\"status\":\"0\",\"descricao\":\"Não entregue\"}";
-            return "{\"status\":\"1\",\"descricao\":\"Entregue\",\"statusOcorrenciaResposta\":{\"chave\":" + Json(e[0]) + ",\"DataEntrega\":" + Json(e[1])
-                + ",\"Recebedor\":" + Json(e[2]) + ",\"PathFile\":" + Json(e[3]) + "}}";
+            else if (!entregasTnix.TryGetValue(chave, out string[] e))
+                tnix = "{\"status\":\"0\",\"descricao\":\"Não entregue\"}";
+            else
+                tnix = "{\"status\":\"1\",\"descricao\":\"Entregue\",\"statusOcorrenciaResposta\":{\"chave\":" + Json(e[0]) + ",\"DataEntrega\":" + Json(e[1])
+                    + ",\"Recebedor\":" + Json(e[2]) + ",\"PathFile\":" + Json(e[3]) + "}}";
+            return "{\"Status\":" + Json(status.ToString()) + ",\"Mensagem\":" + Json(status == 200 ? "OK" : "Não autorizado") + ",\"tnix\":" + tnix + "}";
         }
 
         private static string Json(string valor)

@@ -83,12 +83,14 @@ namespace KraftSalesBusiness.Tests
             DataTable log = LogErp();
             Evento(log, "Documento importado", dataTnix.AddDays(-2), chave: "A");
             Evento(log, "Canhoto Anexado", dataTnix.AddDays(-1), canhoto: "canhoto-1.pdf");
+            log.Rows[0]["datahorachegada"] = DBNull.Value;
             RespostaErp("logtnix", "01_123_000000042", log);
 
             RetornoRastreamentoPedido retorno = business.RetornaInfoEntregaPedido(123, "01", "42");
             Assert.Equal(new[] { "Documento importado", "Canhoto Anexado", "Documento Entregue" }, retorno.RastreamentoPedido.Select(x => x.evento));
             Assert.All(retorno.RastreamentoPedido, x => Assert.Equal(new[] { "canhoto-1.pdf" }, x.canhotos));
             Assert.Equal("123", retorno.RastreamentoPedido[0].pedido);
+            Assert.Equal(DateTime.MinValue, retorno.RastreamentoPedido[0].datahorachegada);
             Assert.Equal("tnix/A.pdf", retorno.RastreamentoPedido[2].canhoto);
             Assert.Equal(dataTnix, retorno.RastreamentoPedido[2].pedidoDataHora);
         }
