@@ -562,6 +562,10 @@ namespace KraftSalesBusiness
                                 {
                                     lstPedItem[i].itemDescontoComercial = lstPedItem[i].itemDescontoComercial / 100;
                                 }
+                                else
+                                {
+                                    lstPedItem[i].itemDescontoComercial = 0;
+                                }
                                 lstPedItem[i].itemDescontoFinIndustria = decimal.Parse(dtRegraOl.Rows[0]["PercDescontoFinanceiroInd"].ToString());
                             }
                             else
@@ -620,7 +624,7 @@ namespace KraftSalesBusiness
                                                         DataTable dtRegra2 = drRegra2.Any() ? drRegra2.CopyToDataTable() : dtRegraOl.Clone();
                                                         if (dtRegra2.Rows.Count == 1)
                                                         {
-                                                            lstPedItem[i].projetoOL = dtRegraOl.Rows[0]["Projeto"].ToString();
+                                                            lstPedItem[i].projetoOL = dtRegra2.Rows[0]["Projeto"].ToString();
                                                             lstPedItem[i].itemDescontoIndustria = decimal.Parse(dtRegra2.Rows[0]["PercDescontoIndustria"].ToString());
 
                                                             decimal x = ((lstPedItem[i].itemPrecoFabrica - lstPedItem[i].pedidoItemPrecoTabela) / lstPedItem[i].itemPrecoFabrica) * 100;
@@ -660,7 +664,7 @@ namespace KraftSalesBusiness
                                                                     {
                                                                         if (dtRegra2.Rows.Count == 1)
                                                                         {
-                                                                            lstPedItem[i].projetoOL = dtRegraOl.Rows[0]["Projeto"].ToString();
+                                                                            lstPedItem[i].projetoOL = dtRegra2.Rows[0]["Projeto"].ToString();
                                                                             lstPedItem[i].itemDescontoIndustria = decimal.Parse(dtRegra2.Rows[0]["PercDescontoIndustria"].ToString());
 
                                                                             decimal x = ((lstPedItem[i].itemPrecoFabrica - lstPedItem[i].pedidoItemPrecoTabela) / lstPedItem[i].itemPrecoFabrica) * 100;
@@ -682,7 +686,7 @@ namespace KraftSalesBusiness
                                                                 {
                                                                     if (dtRegra2.Rows.Count == 1)
                                                                     {
-                                                                        lstPedItem[i].projetoOL = dtRegraOl.Rows[0]["Projeto"].ToString();
+                                                                        lstPedItem[i].projetoOL = dtRegra2.Rows[0]["Projeto"].ToString();
                                                                         lstPedItem[i].itemDescontoIndustria = decimal.Parse(dtRegra2.Rows[0]["PercDescontoIndustria"].ToString());
 
                                                                         decimal x = ((lstPedItem[i].itemPrecoFabrica - lstPedItem[i].pedidoItemPrecoTabela) / lstPedItem[i].itemPrecoFabrica) * 100;
@@ -713,7 +717,7 @@ namespace KraftSalesBusiness
                                                                         DataTable dtRegra2 = drRegra2.Any() ? drRegra2.CopyToDataTable() : dtRegraOl.Clone();
                                                                         if (dtRegra2.Rows.Count == 1)
                                                                         {
-                                                                            lstPedItem[i].projetoOL = dtRegraOl.Rows[0]["Projeto"].ToString();
+                                                                            lstPedItem[i].projetoOL = dtRegra2.Rows[0]["Projeto"].ToString();
                                                                             lstPedItem[i].itemDescontoIndustria = decimal.Parse(dtRegra2.Rows[0]["PercDescontoIndustria"].ToString());
 
                                                                             decimal x = ((lstPedItem[i].itemPrecoFabrica - lstPedItem[i].pedidoItemPrecoTabela) / lstPedItem[i].itemPrecoFabrica) * 100;

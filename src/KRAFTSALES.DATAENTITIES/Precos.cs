@@ -38,7 +38,8 @@ namespace KRAFTSALES.DATAENTITIES.Entidades
 
         /// <summary>
         /// The item's OL rules with this venda100, narrowed by medicoCli when set, by tipoRegraId
-        /// when above 0, and to rules whose ValorVendaLiq is at most the given one when above 0.
+        /// when above 0, and, unless venda100, to rules whose ValorVendaLiq is at most the given
+        /// one when above 0.
         /// </summary>
         public DataTable ListarRegraOl()
         {
@@ -46,7 +47,7 @@ namespace KRAFTSALES.DATAENTITIES.Entidades
                 + " AND (@medicoCli IS NULL OR medicoCli = @medicoCli) AND (@tipoRegraId = 0 OR tipoRegraId = @tipoRegraId)"
                 + " AND (@ValorVendaLiq = 0 OR ValorVendaLiq <= @ValorVendaLiq)",
                 "@itemId", itemId, "@venda100", venda100, "@medicoCli", string.IsNullOrEmpty(medicoCli) ? null : medicoCli,
-                "@tipoRegraId", tipoRegraId, "@ValorVendaLiq", ValorVendaLiq);
+                "@tipoRegraId", tipoRegraId, "@ValorVendaLiq", venda100 ? 0 : ValorVendaLiq);
         }
     }
 }

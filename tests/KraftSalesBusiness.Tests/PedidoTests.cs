@@ -30,10 +30,10 @@ namespace KraftSalesBusiness.Tests
             };
         }
 
-        private static void RegraOl(string itemId, string medicoCli, int tipoRegraId, string mercadoId, decimal valorVendaLiq, decimal percIndustria, bool venda100)
+        private static void RegraOl(string itemId, string medicoCli, int tipoRegraId, string mercadoId, decimal valorVendaLiq, decimal percIndustria, bool venda100, string projeto = "P1")
         {
             Sql("INSERT INTO importacaoRegraOL (itemId, medicoCli, tipoRegraId, mercadoId, Estabelecimento, Projeto, PercDescontoIndustria, PercDescontoFinanceiroInd, ValorVendaLiq, venda100) "
-                + "VALUES (@i, @m, @t, @mer, 0, 'P1', @p, 0.02, @v, @v100)", "@i", itemId, "@m", medicoCli, "@t", tipoRegraId, "@mer", mercadoId,
+                + "VALUES (@i, @m, @t, @mer, 0, @proj, @p, 0.02, @v, @v100)", "@proj", projeto, "@i", itemId, "@m", medicoCli, "@t", tipoRegraId, "@mer", mercadoId,
                 "@p", percIndustria, "@v", valorVendaLiq, "@v100", venda100);
         }
 
@@ -84,12 +84,17 @@ namespace KraftSalesBusiness.Tests
             RegraOl("Y", "88", 1, "1", 30, 0.09m, false);
             RegraOl("Y", "", 2, "2", 30, 0.07m, false);
             RegraOl("Y", "77", 1, "1", 45, 0.5m, false);
+            RegraOl("G", "88", 1, "1", 40, 0.09m, false, "PG8");
+            RegraOl("G", "77", 1, "1", 40, 0.07m, false, "PG7");
+            RegraOl("H", "", 0, "1", 0, 0.10m, true);
+            RegraOl("J", "", 0, "1", 50, 0.05m, true);
 
             PedidoItem x = NovoItem("X", 10, 80, 90);
             x.pedidoItemValorDescontoBoleto = 50;
             PedidoItem y = NovoItem("Y", 1, 40, 50);
             PedidoItem w = NovoItem("W", 1, 40);
-            Assert.DoesNotContain("ERRO", business.SalvarPedidoPJ(NovoPedido(), new List<PedidoItem>() { x, y, w }));
+            PedidoItem g = NovoItem("G", 1, 45, 60), h = NovoItem("H", 1, 95, 100), j = NovoItem("J", 1, 70, 100);
+            Assert.DoesNotContain("ERRO", business.SalvarPedidoPJ(NovoPedido(), new List<PedidoItem>() { x, y, w, g, h, j }));
             Assert.Equal(100m, x.itemPrecoFabrica);
             Assert.Equal(0.0625m, x.itemDescontoFinanceiro);
             Assert.Equal(0.05m, x.itemDescontoIndustria);
@@ -99,6 +104,9 @@ namespace KraftSalesBusiness.Tests
             Assert.Equal(0.16m, y.itemDescontoComercial);
             Assert.Equal(0m, w.itemDescontoIndustria);
             Assert.Equal(0m, w.itemDescontoFinIndustria);
+            Assert.Equal(("PG7", 0.07m, 0.18m), (g.projetoOL, g.itemDescontoIndustria, g.itemDescontoComercial));
+            Assert.Equal(0m, h.itemDescontoComercial);
+            Assert.Equal((0.05m, 0.25m), (j.itemDescontoIndustria, j.itemDescontoComercial));
 
             Sql("UPDATE precoFabMode SET PfabricaMode = '3'");
             Sql("UPDATE tipoPedido SET tipoPedidoSiglaId = 'DOA'");
