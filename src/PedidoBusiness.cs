@@ -218,7 +218,7 @@ namespace KraftSalesBusiness
             // is returned only when the item is blocked, and an empty string means allowed.
             if (restricProduto.retornoErro != "")
             {
-                _msgRetorno = "TESTE NÃO OCORREU DEVIDAMENTE. <\br>" + restricProduto.retornoErro;
+                _msgRetorno = "TESTE NÃO OCORREU DEVIDAMENTE. <br>" + restricProduto.retornoErro;
             }
             else
             {

@@ -96,7 +96,8 @@ namespace System.Data.SqlClient
         }
 
         /// <summary>
-        /// Types each column from its declared SQL type, as SQL Server would.
+        /// Types each column from its declared SQL type, as SQL Server would; a column with none
+        /// (SUM, an expression) from its value, a REAL as Decimal.
         /// </summary>
         public int Fill(DataTable dataTable)
         {
@@ -138,7 +139,7 @@ namespace System.Data.SqlClient
         {
             string t = (declarado ?? "").ToUpperInvariant();
             if (t.StartsWith("INT")) return typeof(int);
-            if (t.StartsWith("DECIMAL") || t.StartsWith("NUMERIC")) return typeof(decimal);
+            if (t.StartsWith("DECIMAL") || t.StartsWith("NUMERIC") || t == "REAL") return typeof(decimal);
             if (t.StartsWith("BIT")) return typeof(bool);
             if (t.StartsWith("DATE")) return typeof(DateTime);
             return typeof(string);

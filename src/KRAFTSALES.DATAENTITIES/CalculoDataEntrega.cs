@@ -68,7 +68,8 @@ namespace KRAFTSALES.DATAENTITIES.Entidades
             int prazoDias = BuscarPrazo(UfOrigem, UfDestino, CidadeDestino, Unidade, TipoCarga, Consignado);
             if (retorno_erro != "") return;
             DataEntregaCalculada = ProximoDiaUtil(DataEntrega.Date, 1, UfDestino, CidadeDestino);
-            DataExpedicaoCalculada = SomarDiasUteis(DataEntregaCalculada, prazoDias, -1, UfDestino, CidadeDestino);
+            // As forwards, the expedition falls on a business day of the origin: the previous one.
+            DataExpedicaoCalculada = ProximoDiaUtil(SomarDiasUteis(DataEntregaCalculada, prazoDias, -1, UfDestino, CidadeDestino), -1, UfOrigem, "");
             Concluir(UfOrigem, UfDestino, CidadeDestino, TipoCarga, prazoDias);
         }
 

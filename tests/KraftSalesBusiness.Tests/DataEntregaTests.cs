@@ -58,6 +58,13 @@ namespace KraftSalesBusiness.Tests
             SimulacaoDataEntrega domingo = business.RetornarDataSaida(new DateTime(2026, 3, 8), "SP", "RJ", "Rio de Janeiro", "PJD", "SE", false, 0);
             Assert.Equal(new DateTime(2026, 3, 10), domingo.DataEntrega);
             Assert.Equal(new DateTime(2026, 3, 5), domingo.DataSaida);
+
+            Sql("INSERT INTO prazoEntrega (ufOrigem, ufDestino, cidadeDestino, unidadeNegocioId, tipoCargaId, consignado, clienteId, prazoDias) VALUES ('SP', 'PR', '', 'PJD', 'SE', 0, 42, 1)");
+            Sql("INSERT INTO feriado (dataFeriado, descricao, ufId, cidade) VALUES (@d, 'Feriado SP', 'SP', ''), (@d2, 'Tiradentes', '', '')",
+                "@d", new DateTime(2026, 4, 22), "@d2", new DateTime(2026, 4, 21));
+            SimulacaoDataEntrega origemFechada = business.RetornarDataSaida(new DateTime(2026, 4, 23), "SP", "PR", "Curitiba", "PJD", "SE", false, 42);
+            Assert.Equal(new DateTime(2026, 4, 23), origemFechada.DataEntrega);
+            Assert.Equal(new DateTime(2026, 4, 20), origemFechada.DataSaida);
         }
 
         private static List<PedidoItem> Itens(params string[] tiposCarga)

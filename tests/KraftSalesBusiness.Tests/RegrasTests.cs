@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using KRAFTSALES.DATAENTITIES.Entidades;
 using Xunit;
 
@@ -26,7 +27,7 @@ namespace KraftSalesBusiness.Tests
             Assert.Equal("", business.ValidacaoBloqueioItem("Y", "01", 42, "E"));
 
             Sql("ALTER TABLE restricaoProduto RENAME TO restricaoProdutoAntiga");
-            Assert.StartsWith("TESTE NÃO OCORREU DEVIDAMENTE.", business.ValidacaoBloqueioItem("X", "01", 42, "E"));
+            Assert.StartsWith("TESTE NÃO OCORREU DEVIDAMENTE. <br>", business.ValidacaoBloqueioItem("X", "01", 42, "E"));
             Assert.Contains("restricaoProduto", business.ValidacaoBloqueioItem("X", "01", 42, "E"));
         }
 
@@ -188,6 +189,13 @@ namespace KraftSalesBusiness.Tests
             Sql("INSERT INTO pedidoItem (pedidoId, itemId, pedidoItemQuantidade) VALUES (1, 'X', 30), (1, 'Y', 8), (2, 'X', 5), (3, 'X', 7), (4, 'X', 9)");
             Assert.Equal(90m, business.RetornaSaldoGestaoEstoque(42, "X", 2).SaldoTotal);
             Assert.Equal(-9m, business.RetornaSaldoGestaoEstoque(43, "X", 0).SaldoTotal);
+
+            Sql("INSERT INTO pedido (pedidoId, clienteId, pedidoData) VALUES (5, '42', @hoje)", "@hoje", hoje);
+            Sql("INSERT INTO pedidoItem (pedidoId, itemId, pedidoItemQuantidade) VALUES (5, 'X', 12.5)");
+            var cultura = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("pt-BR");
+            try { Assert.Equal(77.5m, business.RetornaSaldoGestaoEstoque(42, "X", 2).SaldoTotal); }
+            finally { CultureInfo.CurrentCulture = cultura; }
         }
     }
 }
