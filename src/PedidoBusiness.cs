@@ -67,9 +67,8 @@ namespace KraftSalesBusiness
 
                                         string clienteDescricao = !string.IsNullOrEmpty(clienteIdERPRegulatorio) ? clienteIdERPRegulatorio : string.Empty;
 
-                                        // Rows[0] is read outside the emptiness check above. A
-                                        // customer without regulatory rows throws here.
-                                        if (clienteRegulatorio.Rows[0]["clienteTipoPessoa"].ToString().Equals("J"))
+                                        // A customer without regulatory rows is not taken as PJ.
+                                        if (clienteRegulatorio != null && clienteRegulatorio.Rows.Count > 0 && clienteRegulatorio.Rows[0]["clienteTipoPessoa"].ToString().Equals("J"))
                                         {
                                             _retorno.IntegraFidelize = false;
                                             _retorno.MensagemErro = "Não é possível incluir o item " + regra.Rows[0]["itemId"].ToString() + " - "
@@ -555,7 +554,7 @@ namespace KraftSalesBusiness
                                 // arrives as a fraction, so it is scaled by 100 to match x.
                                 // Example: factory 100, table 70 gives x = 30; industry 0.10 gives
                                 // y = 10; the result is 20, stored below as 0.20.
-                                decimal x = ((lstPedItem[i].itemPrecoFabrica - lstPedItem[i].pedidoItemPrecoTabela) / lstPedItem[i].itemPrecoFabrica) * 100;
+                                decimal x = lstPedItem[i].itemPrecoFabrica > 0 ? ((lstPedItem[i].itemPrecoFabrica - lstPedItem[i].pedidoItemPrecoTabela) / lstPedItem[i].itemPrecoFabrica) * 100 : 0;
                                 decimal y = ((lstPedItem[i].itemDescontoIndustria < 0 ? 0 : lstPedItem[i].itemDescontoIndustria) * 100);
                                 lstPedItem[i].itemDescontoComercial = x - y;
                                 if (lstPedItem[i].itemDescontoComercial > 0)
@@ -590,7 +589,7 @@ namespace KraftSalesBusiness
                                                 lstPedItem[i].projetoOL = dtRegraOl.Rows[0]["Projeto"].ToString();
                                                 lstPedItem[i].itemDescontoIndustria = decimal.Parse(dtRegraOl.Rows[0]["PercDescontoIndustria"].ToString());
 
-                                                decimal x = ((lstPedItem[i].itemPrecoFabrica - lstPedItem[i].pedidoItemPrecoTabela) / lstPedItem[i].itemPrecoFabrica) * 100;
+                                                decimal x = lstPedItem[i].itemPrecoFabrica > 0 ? ((lstPedItem[i].itemPrecoFabrica - lstPedItem[i].pedidoItemPrecoTabela) / lstPedItem[i].itemPrecoFabrica) * 100 : 0;
                                                 decimal y = ((lstPedItem[i].itemDescontoIndustria < 0 ? 0 : lstPedItem[i].itemDescontoIndustria) * 100);
                                                 lstPedItem[i].itemDescontoComercial = x - y;
                                                 if (lstPedItem[i].itemDescontoComercial > 0)
@@ -627,7 +626,7 @@ namespace KraftSalesBusiness
                                                             lstPedItem[i].projetoOL = dtRegra2.Rows[0]["Projeto"].ToString();
                                                             lstPedItem[i].itemDescontoIndustria = decimal.Parse(dtRegra2.Rows[0]["PercDescontoIndustria"].ToString());
 
-                                                            decimal x = ((lstPedItem[i].itemPrecoFabrica - lstPedItem[i].pedidoItemPrecoTabela) / lstPedItem[i].itemPrecoFabrica) * 100;
+                                                            decimal x = lstPedItem[i].itemPrecoFabrica > 0 ? ((lstPedItem[i].itemPrecoFabrica - lstPedItem[i].pedidoItemPrecoTabela) / lstPedItem[i].itemPrecoFabrica) * 100 : 0;
                                                             decimal y = ((lstPedItem[i].itemDescontoIndustria < 0 ? 0 : lstPedItem[i].itemDescontoIndustria) * 100);
                                                             lstPedItem[i].itemDescontoComercial = x - y;
                                                             if (lstPedItem[i].itemDescontoComercial > 0)
@@ -667,7 +666,7 @@ namespace KraftSalesBusiness
                                                                             lstPedItem[i].projetoOL = dtRegra2.Rows[0]["Projeto"].ToString();
                                                                             lstPedItem[i].itemDescontoIndustria = decimal.Parse(dtRegra2.Rows[0]["PercDescontoIndustria"].ToString());
 
-                                                                            decimal x = ((lstPedItem[i].itemPrecoFabrica - lstPedItem[i].pedidoItemPrecoTabela) / lstPedItem[i].itemPrecoFabrica) * 100;
+                                                                            decimal x = lstPedItem[i].itemPrecoFabrica > 0 ? ((lstPedItem[i].itemPrecoFabrica - lstPedItem[i].pedidoItemPrecoTabela) / lstPedItem[i].itemPrecoFabrica) * 100 : 0;
                                                                             decimal y = ((lstPedItem[i].itemDescontoIndustria < 0 ? 0 : lstPedItem[i].itemDescontoIndustria) * 100);
                                                                             lstPedItem[i].itemDescontoComercial = x - y;
                                                                             if (lstPedItem[i].itemDescontoComercial > 0)
@@ -689,7 +688,7 @@ namespace KraftSalesBusiness
                                                                         lstPedItem[i].projetoOL = dtRegra2.Rows[0]["Projeto"].ToString();
                                                                         lstPedItem[i].itemDescontoIndustria = decimal.Parse(dtRegra2.Rows[0]["PercDescontoIndustria"].ToString());
 
-                                                                        decimal x = ((lstPedItem[i].itemPrecoFabrica - lstPedItem[i].pedidoItemPrecoTabela) / lstPedItem[i].itemPrecoFabrica) * 100;
+                                                                        decimal x = lstPedItem[i].itemPrecoFabrica > 0 ? ((lstPedItem[i].itemPrecoFabrica - lstPedItem[i].pedidoItemPrecoTabela) / lstPedItem[i].itemPrecoFabrica) * 100 : 0;
                                                                         decimal y = ((lstPedItem[i].itemDescontoIndustria < 0 ? 0 : lstPedItem[i].itemDescontoIndustria) * 100);
                                                                         lstPedItem[i].itemDescontoComercial = x - y;
                                                                         if (lstPedItem[i].itemDescontoComercial > 0)
@@ -720,7 +719,7 @@ namespace KraftSalesBusiness
                                                                             lstPedItem[i].projetoOL = dtRegra2.Rows[0]["Projeto"].ToString();
                                                                             lstPedItem[i].itemDescontoIndustria = decimal.Parse(dtRegra2.Rows[0]["PercDescontoIndustria"].ToString());
 
-                                                                            decimal x = ((lstPedItem[i].itemPrecoFabrica - lstPedItem[i].pedidoItemPrecoTabela) / lstPedItem[i].itemPrecoFabrica) * 100;
+                                                                            decimal x = lstPedItem[i].itemPrecoFabrica > 0 ? ((lstPedItem[i].itemPrecoFabrica - lstPedItem[i].pedidoItemPrecoTabela) / lstPedItem[i].itemPrecoFabrica) * 100 : 0;
                                                                             decimal y = ((lstPedItem[i].itemDescontoIndustria < 0 ? 0 : lstPedItem[i].itemDescontoIndustria) * 100);
                                                                             lstPedItem[i].itemDescontoComercial = x - y;
                                                                             if (lstPedItem[i].itemDescontoComercial > 0)
@@ -954,8 +953,10 @@ namespace KraftSalesBusiness
                     }
                 }
 
-                // Situação inicial do pedido.
-                pedidoGeral.pedidoSituacao = Pedido.PedidoSituacao.RESERVA.ToString();
+                // Situação inicial do pedido: a plain PEDIDO (or none) becomes a reservation; a status
+                // set by the checks above or by the caller, such as IMPLANTAÇÃO, is kept.
+                if (string.IsNullOrEmpty(pedidoGeral.pedidoSituacao) || pedidoGeral.pedidoSituacao.Equals(Pedido.PedidoSituacao.PEDIDO.ToString(), StringComparison.InvariantCultureIgnoreCase))
+                    pedidoGeral.pedidoSituacao = Pedido.PedidoSituacao.RESERVA.ToString();
 
                 // Observações 
                 if (pedidoGeral.pedidoObservacoesInternas.Length > 255)
@@ -1690,9 +1691,9 @@ namespace KraftSalesBusiness
                 bool _salva = false;
                 string repAtivo = string.Empty;
 
-                // Compares the string unit with the enum value through object.Equals. The branch
-                // chosen depends on that comparison, not on the enum's numeric value.
-                if (!_ped.unidadeNegocioId.Equals(TipoUnidadeNegocio.PF))
+                // The PF unit checks the customer's representative; every other unit accepts the
+                // customer's or the address's.
+                if (_ped.unidadeNegocioId.Equals(TipoUnidadeNegocio.PF.ToString()))
                 {
                     repAtivo = _ped.GetRepresentantePF(_comm);
 

@@ -58,6 +58,17 @@ namespace KraftSalesBusiness.Tests
             Assert.Equal("RESERVA", Valor("SELECT pedidoSituacao FROM pedidoHistorico WHERE pedidoId = 2"));
             Assert.Equal(2L, Valor("SELECT COUNT(*) FROM pedidoItemHistorico h INNER JOIN pedidoHistorico p ON p.pedidoIdHistorico = h.pedidoIdHistorico WHERE h.pedidoId = 2"));
 
+            // A status set by the caller or by the checks is kept: IMPLANTAÇÃO checks the representative.
+            Sql("INSERT INTO cliente (clienteId, representanteId) VALUES (42, 'R2')");
+            Pedido implantacao = NovoPedido();
+            implantacao.pedidoSituacao = "IMPLANTAÇÃO";
+            implantacao.representanteId = "R1";
+            Assert.Equal("3", business.SalvarPedidoPJ(implantacao, new List<PedidoItem>() { NovoItem("X", 1, 10) }));
+            Assert.Equal("R2", Valor("SELECT representanteId FROM pedido WHERE pedidoId = 3"));
+            Assert.Equal(2L, Valor("SELECT COUNT(*) FROM pedidoHistorico WHERE pedidoId = 3"));
+            Assert.Equal("4", business.SalvarPedidoPJ(NovoPedido(), new List<PedidoItem>() { NovoItem("X", 1, 1500) }));
+            Assert.Equal("BONIFICACAO", Valor("SELECT pedidoSituacao FROM pedido WHERE pedidoId = 4"));
+
             Assert.Equal("ERRO - Nenhum item informado!", Assert.Throws<Exception>(() => business.SalvarPedidoPJ(NovoPedido(), new List<PedidoItem>())).Message);
         }
 
@@ -88,13 +99,14 @@ namespace KraftSalesBusiness.Tests
             RegraOl("G", "77", 1, "1", 40, 0.07m, false, "PG7");
             RegraOl("H", "", 0, "1", 0, 0.10m, true);
             RegraOl("J", "", 0, "1", 50, 0.05m, true);
+            RegraOl("K", "", 0, "1", 0, 0.05m, true);
 
             PedidoItem x = NovoItem("X", 10, 80, 90);
             x.pedidoItemValorDescontoBoleto = 50;
             PedidoItem y = NovoItem("Y", 1, 40, 50);
             PedidoItem w = NovoItem("W", 1, 40);
-            PedidoItem g = NovoItem("G", 1, 45, 60), h = NovoItem("H", 1, 95, 100), j = NovoItem("J", 1, 70, 100);
-            Assert.DoesNotContain("ERRO", business.SalvarPedidoPJ(NovoPedido(), new List<PedidoItem>() { x, y, w, g, h, j }));
+            PedidoItem g = NovoItem("G", 1, 45, 60), h = NovoItem("H", 1, 95, 100), j = NovoItem("J", 1, 70, 100), semFabrica = NovoItem("K", 1, 40);
+            Assert.DoesNotContain("ERRO", business.SalvarPedidoPJ(NovoPedido(), new List<PedidoItem>() { x, y, w, g, h, j, semFabrica }));
             Assert.Equal(100m, x.itemPrecoFabrica);
             Assert.Equal(0.0625m, x.itemDescontoFinanceiro);
             Assert.Equal(0.05m, x.itemDescontoIndustria);
@@ -107,6 +119,7 @@ namespace KraftSalesBusiness.Tests
             Assert.Equal(("PG7", 0.07m, 0.18m), (g.projetoOL, g.itemDescontoIndustria, g.itemDescontoComercial));
             Assert.Equal(0m, h.itemDescontoComercial);
             Assert.Equal((0.05m, 0.25m), (j.itemDescontoIndustria, j.itemDescontoComercial));
+            Assert.Equal(0m, semFabrica.itemDescontoComercial);
 
             Sql("UPDATE precoFabMode SET PfabricaMode = '3'");
             Sql("UPDATE tipoPedido SET tipoPedidoSiglaId = 'DOA'");
