@@ -1249,7 +1249,7 @@ namespace KraftSalesBusiness
                                                                                 {
                                                                                     if (responseGetDanfeHistory.Danfe.Ocorrencias != null)
                                                                                     {
-                                                                                        if (!responseGetDanfeHistory.MensagemRetorno.Equals("Chave não encontrada."))
+                                                                                        if (!responseGetDanfeHistory.MensagemRetorno.Equals("Chave não encontrada.") && responseGetDanfeHistory.Danfe.Ocorrencias.Ocorrencia != null)
                                                                                         {
                                                                                             // Unlike the earlier branch, occurrences are not
                                                                                             // filtered by code. Only the first occurrence is
@@ -1367,7 +1367,7 @@ namespace KraftSalesBusiness
                                                                                 {
                                                                                     if (responseGetDanfeHistory.Danfe.Ocorrencias != null)
                                                                                     {
-                                                                                        if (!responseGetDanfeHistory.MensagemRetorno.Equals("Chave não encontrada."))
+                                                                                        if (!responseGetDanfeHistory.MensagemRetorno.Equals("Chave não encontrada.") && responseGetDanfeHistory.Danfe.Ocorrencias.Ocorrencia != null)
                                                                                         {
                                                                                             for (int i = 0; i < responseGetDanfeHistory.Danfe.Ocorrencias.Ocorrencia.Count; i++)
                                                                                             {
@@ -1379,7 +1379,7 @@ namespace KraftSalesBusiness
                                                                                                         Mensagem = "",
                                                                                                         CodEvento = "",
                                                                                                         Evento = "",
-                                                                                                        linkDoArquivo = responseGetDanfeHistory.Danfe.Ocorrencias.Ocorrencia[i].Fotos.Foto.Text,
+                                                                                                        linkDoArquivo = responseGetDanfeHistory.Danfe.Ocorrencias.Ocorrencia[i].Fotos.Foto != null ? responseGetDanfeHistory.Danfe.Ocorrencias.Ocorrencia[i].Fotos.Foto.Text : string.Empty,
                                                                                                         pedidoDataHora = !string.IsNullOrEmpty(responseGetDanfeHistory.Danfe.Ocorrencias.Ocorrencia[i].Data.Text.ToString()) ? DateTime.Parse(responseGetDanfeHistory.Danfe.Ocorrencias.Ocorrencia[i].Data.Text.ToString()) : DateTime.Now,
                                                                                                         usuarioId = "recebedorNaoinformado"
                                                                                                     };
@@ -1458,7 +1458,7 @@ namespace KraftSalesBusiness
                                                                             {
                                                                                 if (responseGetDanfeHistory.Danfe.Ocorrencias != null)
                                                                                 {
-                                                                                    if (!responseGetDanfeHistory.MensagemRetorno.Equals("Chave não encontrada."))
+                                                                                    if (!responseGetDanfeHistory.MensagemRetorno.Equals("Chave não encontrada.") && responseGetDanfeHistory.Danfe.Ocorrencias.Ocorrencia != null)
                                                                                     {
                                                                                         for (int i = 0; i < responseGetDanfeHistory.Danfe.Ocorrencias.Ocorrencia.Count; i++)
                                                                                         {
@@ -1570,7 +1570,7 @@ namespace KraftSalesBusiness
                                                                             {
                                                                                 if (responseGetDanfeHistory.Danfe.Ocorrencias != null)
                                                                                 {
-                                                                                    if (!responseGetDanfeHistory.MensagemRetorno.Equals("Chave não encontrada."))
+                                                                                    if (!responseGetDanfeHistory.MensagemRetorno.Equals("Chave não encontrada.") && responseGetDanfeHistory.Danfe.Ocorrencias.Ocorrencia != null)
                                                                                     {
 
                                                                                         for (int i = 0; i < responseGetDanfeHistory.Danfe.Ocorrencias.Ocorrencia.Count; i++)
@@ -1584,7 +1584,7 @@ namespace KraftSalesBusiness
                                                                                                     Mensagem = "",
                                                                                                     CodEvento = "",
                                                                                                     Evento = "",
-                                                                                                    linkDoArquivo = responseGetDanfeHistory.Danfe.Ocorrencias.Ocorrencia[i].Fotos.Foto.Text,
+                                                                                                    linkDoArquivo = responseGetDanfeHistory.Danfe.Ocorrencias.Ocorrencia[i].Fotos.Foto != null ? responseGetDanfeHistory.Danfe.Ocorrencias.Ocorrencia[i].Fotos.Foto.Text : string.Empty,
                                                                                                     pedidoDataHora = !string.IsNullOrEmpty(responseGetDanfeHistory.Danfe.Ocorrencias.Ocorrencia[i].Data.Text.ToString()) ? DateTime.Parse(responseGetDanfeHistory.Danfe.Ocorrencias.Ocorrencia[i].Data.Text.ToString()) : DateTime.Now,
                                                                                                     usuarioId = "recebedorNaoinformado"
                                                                                                 };
@@ -1939,10 +1939,9 @@ namespace KraftSalesBusiness
                 ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
 
                 HttpWebRequest request = (HttpWebRequest)WebRequest.Create(Url);
-                //ASCII de teste
-                ASCIIEncoding encod = new ASCIIEncoding();
-                // ASCII encoding turns every non-ASCII character into '?', whatever charset is
-                // announced below. Accented text in the body is altered before sending.
+                // The body is encoded in the charset announced below, so accented text is sent as it is.
+                Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
+                Encoding encod = Charset == Charset.UTF_8 ? Encoding.UTF8 : Encoding.GetEncoding(Charset == Charset.ISO_8859_8 ? "iso-8859-8" : "iso-8859-1");
                 Byte[] bytes = encod.GetBytes(XmlEnvio);
 
                 request.Method = "POST";
@@ -2009,6 +2008,8 @@ namespace KraftSalesBusiness
                 StreamReader objReader = new StreamReader(strReader, System.Text.Encoding.UTF8);
 
                 retornoxml = objReader.ReadToEnd(); //leitura dos dados de resposta
+                objReader.Close();
+                response.Close();
             }
             catch (Exception ex)
             {

@@ -55,6 +55,10 @@ namespace KraftSalesBusiness.Tests
             Assert.Equal("B", comprovei.chave);
 
             Assert.Null(business.CarregaEntregaComprovei(123, "01", "C"));
+
+            // The request body keeps its accents.
+            servicos.AdicionarOcorrenciaComprovei("Nº 7", "0", dataComprovei, "http://fotos/7.jpg");
+            Assert.Equal("http://fotos/7.jpg", business.CarregaEntregaComprovei(123, "01", "Nº 7").canhoto);
         }
 
         [Fact]
